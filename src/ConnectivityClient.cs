@@ -559,7 +559,7 @@ namespace Roundabout
         private void SendDataEx(List<int> aTo, byte[] aData, int aLength, string aExtensionName)
         {
             RawPacket packet = new RawPacket();
-            packet.Add(new RawPacket.Property(0, (int)Packets.ServerAction.Data));
+            packet.Add(new RawPacket.Property(0, (int)Packets.ClientAction.Data));
             packet.Add(new RawPacket.Property(5, Common.IdListToString(aTo)));
             packet.Add(new RawPacket.Property(3, aData, 0, aLength));
             if (aExtensionName != null)

@@ -286,7 +286,7 @@ namespace Roundabout
         public void SendToClients(List<int> aIds, byte[] aData, int aLen, string aExtension)
         {
             RawPacket packet = new RawPacket();
-            packet.Add(new RawPacket.Property((int)PropertyType.Action, (int)ServerAction.SendData));
+            packet.Add(new RawPacket.Property((int)PropertyType.Action, (int)ServerAction.Data));
             if (aExtension != null)
             {
                 packet.Add(new RawPacket.Property((int)PropertyType.ExtensionName, aExtension));
@@ -301,7 +301,7 @@ namespace Roundabout
         void SendClientLeft (Client aClient)
         {
             RawPacket packet = new RawPacket();
-            packet.Add(new RawPacket.Property((int)PropertyType.Action, (int)ServerAction.ClientLeave));
+            packet.Add(new RawPacket.Property((int)PropertyType.Action, (int)ServerAction.ClientLeft));
             packet.Add(new RawPacket.Property((int)PropertyType.Sender, (string)aClient.ToString()));
             lock (mClients)
             {
@@ -340,7 +340,7 @@ namespace Roundabout
         void ForwardDataToClients(Client aSender, List<Client> aList, byte[] aData, int aLen, string aExtension)
         {
             RawPacket packet = new RawPacket();
-            packet.Add(new RawPacket.Property((int)PropertyType.Action, (int)ServerAction.SendData));
+            packet.Add(new RawPacket.Property((int)PropertyType.Action, (int)ServerAction.Data));
             if (aSender != null)
             {
                 packet.Add(new RawPacket.Property((int)PropertyType.Sender, (string)aSender.ToString()));
