@@ -113,7 +113,7 @@ namespace Roundabout
 
         private void ConnectionLost(TcpClient aConnection, string aReason)
         {
-            if (aConnection != Connection)
+            if (aConnection != mReceiving)
             {
                 return;
             }
@@ -172,9 +172,11 @@ namespace Roundabout
 
         public void CloseConnection()
         {
-            if (Connection != null)
+            TcpClient connection = Connection;
+            Connection = null;
+            if (connection != null)
             {
-                Connection.Close();
+                connection.Close();
             }
         }
 

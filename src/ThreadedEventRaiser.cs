@@ -14,32 +14,39 @@ namespace Roundabout
         private static AutoResetEvent signal;
         private static volatile int usecount = 0;
         private static volatile bool run;
+        private static object usecountLock = new object();
 
         public static void Init()
         {
-            if (++usecount == 1)
+            lock (usecountLock)
             {
-                run = true;
-                signal = new AutoResetEvent(false);
-                events = new List<ThreadedEvent>();
-                raiser = new Thread(RaiserProc);
-                raiser.IsBackground = true;
-                raiser.Name = "ThreadedEventRaiser";
-                raiser.Start();
+                if (++usecount == 1)
+                {
+                    run = true;
+                    signal = new AutoResetEvent(false);
+                    events = new List<ThreadedEvent>();
+                    raiser = new Thread(RaiserProc);
+                    raiser.IsBackground = true;
+                    raiser.Name = "ThreadedEventRaiser";
+                    raiser.Start();
+                }
             }
         }
 
         public static void Release()
         {
             int c;
-            if ((c=--usecount) == 0)
+            lock (usecountLock)
             {
-                run = false;
-                signal.Set();
-            }
-            else if (c<0)
-            {
-                usecount = 0;
+                if ((c=--usecount) == 0)
+                {
+                    run = false;
+                    signal.Set();
+                }
+                else if (c<0)
+                {
+                    usecount = 0;
+                }
             }
         }
 
