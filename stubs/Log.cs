@@ -29,11 +29,6 @@ namespace Logger.LoggerClient
             Write("WARNING", aSource, new string[] { aText });
         }
 
-        public static void LogWarning(string aSource, string[] aLines)
-        {
-            Write("WARNING", aSource, aLines);
-        }
-
         public static void LogError(string aSource, string aText)
         {
             Write("ERROR", aSource, new string[] { aText });
