@@ -101,13 +101,21 @@ namespace Roundabout
                 ConnectionLost(aConnection, e.Message);
                 return;
             }
-            if (mReceive && aConnection == Connection)
+            if (!mReceive)
+            {
+                if (aConnection == mReceiving)
+                {
+                    mReceiving = null;
+                }
+            }
+            else if (aConnection == Connection)
             {
                 BeginRead(aConnection);
             }
-            else if (aConnection == mReceiving)
+            else
             {
-                mReceiving = null;
+                // Closed while its data was being handled
+                ConnectionLost(aConnection, "closed");
             }
         }
 

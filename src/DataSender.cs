@@ -244,6 +244,11 @@ namespace Roundabout
                     {
                         mQueues.Remove(queue);
                     }
+                    else if (error == null)
+                    {
+                        // Packets queued while this thread finished are sent without waiting for another Send
+                        Schedule(queue);
+                    }
                     Monitor.PulseAll(mSync);
                 }
                 if (error != null && SendFailed != null)

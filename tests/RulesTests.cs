@@ -102,6 +102,7 @@ namespace Roundabout.Tests
                     }
                 }
                 Assert.Equal(new byte[] { 2, 3 }, received);
+                sender.WaitQueue(1000);
                 Assert.Equal(3, client.LastSentSequence);
                 sender.Running = false;
             }
