@@ -210,6 +210,10 @@ namespace Roundabout
             try
             {
                 mBlocks = new Dictionary<IPEndPoint,DataBlockBuffer>();
+                if (mUDPListen != null)
+                {
+                    mUDPListen.Close(); // the socket of a failed receive, when this is a retry
+                }
                 mUDPListen = new UdpClient();
                 mUDPListen.ExclusiveAddressUse = false;
                 mUDPListen.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
@@ -220,6 +224,10 @@ namespace Roundabout
             }
             catch (Exception e)
             {
+                if (mUDPListen != null)
+                {
+                    mUDPListen.Close();
+                }
                 mUDPListen = null;
                 Log.LogError("Roundabout_Server", "ListenForLookups start exception " + e.ToString());
             }
@@ -323,6 +331,8 @@ namespace Roundabout
                 List<DataBlockBufferItem> datablocks = mBlocks[endpoint].ReadBlocks();
                 if (datablocks != null)
                 {
+                    // The sender's buffer goes once its blocks are read, so senders that come and go leave none behind
+                    mBlocks.Remove(endpoint);
                     foreach (DataBlockBufferItem item in datablocks)
                     {
                         if (LookupDataReceived != null)

@@ -59,7 +59,7 @@ namespace Roundabout
 
             LoadSettings();
             mDoReconnectTimer = null;
-            mTime = new Stopwatch();
+            mTime = Stopwatch.StartNew();
 
             if (mMe != null)
             {
@@ -118,6 +118,12 @@ namespace Roundabout
             {
                 mReconnectTimeoutTimer.Dispose();
                 mReconnectTimeoutTimer = null;
+            }
+
+            if (mDoReconnectTimer != null)
+            {
+                mDoReconnectTimer.Dispose();
+                mDoReconnectTimer = null;
             }
 
             if (mExtensions != null)
@@ -322,6 +328,8 @@ namespace Roundabout
                 catch (Exception ex)
                 {
                     Logger.LoggerClient.Log.LogError("Roundabout_Client", new string[] { "Connect: Exception when destroying old socket: " + ex.Message + " " + ex.StackTrace });
+                    // A socket that never connected cannot be disconnected, but is still closed
+                    mMe.Connection.Close();
                 }
             }
             Logger.LoggerClient.Log.LogInformation("Roundabout_Client", new string[] { " .. New connection" });
@@ -717,11 +725,13 @@ namespace Roundabout
                     Logger.LoggerClient.Log.LogInformation("Roundabout_Client", new string[] { ".. server sent 'welcome back'." });
                     // Without the server's last-received sequence the client cannot know which
                     // queued packets to resend, so it drops the session and starts a fresh
-                    // connection attempt.
+                    // connection attempt. Disconnect clears mShouldBeConnected, so it is set again
+                    // for Reconnect to retry.
                     if (lastReceived == int.MinValue)
                     {
                         Logger.LoggerClient.Log.LogInformation("Roundabout_Client", new string[] { ".. server didn't tell last received sequence. Disconnect and retry after cleaning state." });
                         Disconnect(true);
+                        mShouldBeConnected = true;
                         Reconnect();
                     }
                     else
@@ -835,8 +845,7 @@ namespace Roundabout
                 packet.Add(new RawPacket.Property(4, mMe.ToString()));
                 packet.Add(new RawPacket.Property(1, mMe.Id));
                 packet.Add(new RawPacket.Property(8, mMe.LastReceivedSequence));
-                // The stopwatch is created in Init but never started in this class, so this tick
-                // count may stay zero.
+                // Ticks since the client was created
                 packet.Add(new RawPacket.Property(10, mTime.ElapsedTicks));
                 Logger.LoggerClient.Log.LogInformation("Roundabout_Client", new string[] { " .. LastReceivedSequence=" + mMe.LastReceivedSequence });
             }
@@ -863,6 +872,12 @@ namespace Roundabout
         #endregion
 
         #region Extensions
+
+        // A copy taken under the lock, so extensions can be added or released while it is walked
+        private ExtensionInterface[] Extensions
+        {
+            get { lock (mExtensions) return mExtensions.ToArray(); }
+        }
 
         public ExtensionInterface GetExtensionInterface(string aName)
         {
@@ -895,7 +910,7 @@ namespace Roundabout
         {
             try
             {
-                foreach (var ext in mExtensions)
+                foreach (var ext in Extensions)
                 {
                     // Data tagged with an extension name goes only to the first extension with
                     // that name; untagged data, or data whose name matches no extension, goes to
@@ -919,7 +934,7 @@ namespace Roundabout
             Logger.LoggerClient.Log.LogInformation("Roundabout_Client", new string[] { "RaiseConnected(aReconnected=" + aReconnected + ")" });
             if (Connected != null)
                 ThreadedEventRaiser.Raise(new ThreadedEvent(Connected, new object[] { aReconnected }));
-            foreach (var ext in mExtensions)
+            foreach (var ext in Extensions)
             {
                 ext.RaiseConnected(aReconnected);
             }
@@ -930,7 +945,7 @@ namespace Roundabout
             Logger.LoggerClient.Log.LogInformation("Roundabout_Client", new string[] { "RaiseConnectionProblem()" });
             if (ConnectionProblem != null)
                 ThreadedEventRaiser.Raise(new ThreadedEvent(ConnectionProblem, new object[] { }));
-            foreach (var ext in mExtensions)
+            foreach (var ext in Extensions)
             {
                 ext.RaiseConnectionProblem();
             }
@@ -942,7 +957,7 @@ namespace Roundabout
             if (Disconnected != null) {
                 ThreadedEventRaiser.Raise(new ThreadedEvent(Disconnected, new object[] { }));
             }
-            foreach (var ext in mExtensions)
+            foreach (var ext in Extensions)
             {
                 ext.RaiseDisconnected();
             }
@@ -953,7 +968,7 @@ namespace Roundabout
             Logger.LoggerClient.Log.LogInformation("Roundabout_Client", new string[] { "RaiseClientLeft(" + aClient + ")" });
             if (ClientLeft != null)
                 ThreadedEventRaiser.Raise(new ThreadedEvent(ClientLeft, new object[] { aClient }));
-            foreach (var ext in mExtensions)
+            foreach (var ext in Extensions)
             {
                 ext.RaiseClientLeft(aClient);
             }

@@ -411,6 +411,9 @@ namespace Roundabout
                         aClient.ComputerName = senderClient.ComputerName;
                         aClient.UniqueId = senderClient.UniqueId;
                         aClient.CustomInfo = senderClient.CustomInfo;
+                        // A client that is still in the main list and sends the id this server gave it rejoins
+                        int oldIndex = mClients.IndexOf(aClient);
+                        aRejoined = oldIndex != -1 && mClients[oldIndex].Id == receivedUniqueId;
                         if (!aRejoined)
                         {
                             Log.LogInformation("Roundabout_Server", "Client 'hello' contains:" +

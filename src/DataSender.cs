@@ -109,15 +109,17 @@ namespace Roundabout
         }
 
         /// <summary>
-        /// Queues the client again, so its packets after its LastSentSequence go out
+        /// Queues the client again, so its packets after its LastSentSequence go out, also those
+        /// queued for an earlier connection of the same client
         /// </summary>
         public void QueueOneClient(Client aClient)
         {
             lock (mSync)
             {
-                ClientQueue queue = FindQueue(aClient);
+                ClientQueue queue = mQueues.Find(q => q.Client.Equals(aClient));
                 if (queue != null)
                 {
+                    queue.Client = aClient;
                     Schedule(queue);
                 }
             }

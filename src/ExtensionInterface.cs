@@ -74,12 +74,13 @@ namespace Roundabout
 
         public override bool Equals(object obj)
         {
-            return obj != null && ((ExtensionInterface)obj).GetHashCode() == this.GetHashCode();
+            ExtensionInterface other = obj as ExtensionInterface;
+            return other != null && other.mName == mName;
         }
 
         public override int GetHashCode()
         {
-            return mName.GetHashCode();
+            return mName == null ? 0 : mName.GetHashCode();
         }
 
         /// <summary>

@@ -397,6 +397,9 @@ namespace Roundabout
                     var blocks = mBlocks[from].ReadBlocks();
                     if(blocks != null)
                     {
+                        // The sender's buffer goes once its blocks are read, so replies from new
+                        // ports leave none behind
+                        mBlocks.Remove(from);
                         foreach (var block in blocks)
                         {
                             RawPacket packet = new RawPacket(block.Data);
@@ -413,9 +416,14 @@ namespace Roundabout
                 }
                 catch(Exception ex)
                 {
-                    // Any failure, including one from a closed socket, ends that socket's receive
-                    // chain, because no new BeginReceive is issued.
+                    // A failure, such as a malformed datagram, ends only this receive: a socket
+                    // that is still open gets the next one, and a closed socket's chain ends.
                     Logger.LoggerClient.Log.LogError("Roundabout_Finder", "ReceiveReplyCallback error " + ex.Message);
+                    lock(mUdpClients)
+                    {
+                        if(mRun && mUdpClients.ContainsValue(udpClient))
+                            udpClient.BeginReceive(new AsyncCallback(ReceiveReplyCallback), udpClient);
+                    }
                 }
             }
         }

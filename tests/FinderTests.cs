@@ -1,5 +1,6 @@
 using Microsoft.Win32;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -27,6 +28,30 @@ namespace Roundabout.Tests
                 Finder.LookupItem found = Assert.Single(Find(new Finder(), 2000));
                 Assert.Equal("Room 1", found.Name);
                 Assert.Equal(new IPEndPoint(IPAddress.Loopback, 6310), found.IP);
+            }
+        }
+
+        [Fact]
+        public void ServerIsFoundAfterAMalformedReply()
+        {
+            using (ConnectivityServer server = Helpers.StartServer())
+            using (UdpClient sender = new UdpClient())
+            {
+                Finder finder = new Finder();
+                finder.BroadcastPort = server.BroadcastPort;
+                finder.BroadcastReplyPort = Helpers.NextPort();
+                finder.Run = true;
+                byte[] malformed = { 0, 0, 0, 0, 255, 255, 255, 255 };
+                foreach (IPAddress address in Dns.GetHostEntry("").AddressList)
+                {
+                    if (address.AddressFamily == AddressFamily.InterNetwork)
+                    {
+                        sender.Send(malformed, malformed.Length, new IPEndPoint(address, finder.BroadcastReplyPort));
+                    }
+                }
+                Thread.Sleep(2000);
+                Assert.Single(finder.GetServerList());
+                finder.Run = false;
             }
         }
 

@@ -108,17 +108,21 @@ namespace Roundabout.Tests
     }
 
     /// <summary>
-    /// A TCP peer of the server that speaks raw packets
+    /// A TCP peer that speaks raw packets
     /// </summary>
     class RawPeer : IDisposable
     {
-        private TcpClient mConnection = new TcpClient();
+        private TcpClient mConnection;
         private DataBlockBuffer mBlocks = new DataBlockBuffer();
         private ConcurrentQueue<DataBlockBufferItem> mReceived = new ConcurrentQueue<DataBlockBufferItem>();
 
-        public RawPeer(int aPort)
+        public RawPeer(int aPort) : this(new TcpClient("127.0.0.1", aPort))
         {
-            mConnection.Connect("127.0.0.1", aPort);
+        }
+
+        public RawPeer(TcpClient aConnection)
+        {
+            mConnection = aConnection;
             mConnection.ReceiveTimeout = 1000;
         }
 

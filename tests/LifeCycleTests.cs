@@ -2,8 +2,11 @@ using Packets;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Roundabout.Tests
@@ -54,15 +57,22 @@ namespace Roundabout.Tests
     public class ForcedReconnectTests
     {
         [Fact]
-        public void ForcedReconnectWaitsTwentySeconds()
+        public void ForcedReconnectWaitsTwentySecondsAndRejoins()
         {
             using (ConnectivityServer server = Helpers.StartServer())
             using (TestClient a = new TestClient("a", server.Port).Connect())
+            using (TestClient b = new TestClient("b", server.Port).Connect())
             {
                 Stopwatch watch = Stopwatch.StartNew();
                 a.Client.Debug_ForceReconnect();
-                Assert.True(Helpers.WaitFor(a.Events, "Connected False", 30000));
+                Thread.Sleep(1000);
+                b.SendText(a.Client.Me.UniqueId, "while away");
+                Assert.True(Helpers.WaitFor(a.Events, "Connected True", 30000));
                 Assert.InRange(watch.ElapsedMilliseconds, 19000, 30000);
+                string item;
+                Assert.True(a.Data.TryTake(out item, 5000));
+                Assert.Equal("b: while away", item);
+                Assert.False(Helpers.WaitFor(b.Events, "ClientLeft a", 1000));
             }
         }
     }
@@ -106,6 +116,32 @@ namespace Roundabout.Tests
                 peer.Send(hello);
                 Assert.Equal((int)ServerAction.Denied, peer.Receive(5000));
             }
+        }
+
+        [Fact]
+        public void ClientTriesAgainAfterAWelcomeBackWithoutSequence()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, Helpers.NextPort());
+            listener.Start();
+            using (TestClient a = new TestClient("a", ((IPEndPoint)listener.LocalEndpoint).Port))
+            {
+                a.Client.Connect("127.0.0.1");
+                using (RawPeer server = new RawPeer(listener.AcceptTcpClient()))
+                {
+                    RawPacket packet = new RawPacket();
+                    packet.Add(new RawPacket.Property(0, (int)ServerAction.WhoAreYou));
+                    server.Send(packet);
+                    Assert.Equal((int)ClientAction.IAm, server.Receive(5000));
+                    packet = new RawPacket();
+                    packet.Add(new RawPacket.Property(0, (int)ServerAction.WelcomeBack));
+                    packet.Add(new RawPacket.Property(1, 5));
+                    server.Send(packet);
+                    Task<TcpClient> again = listener.AcceptTcpClientAsync();
+                    Assert.True(again.Wait(10000));
+                    again.Result.Close();
+                }
+            }
+            listener.Stop();
         }
     }
 

@@ -74,6 +74,14 @@ namespace Roundabout.Tests
         }
 
         [Fact]
+        public void ExtensionInterfacesAreTheSameByName()
+        {
+            HashSet<ExtensionInterface> set = new HashSet<ExtensionInterface> { new ExtensionInterface(), new ExtensionInterface("x") };
+            Assert.Contains(new ExtensionInterface("x"), set);
+            Assert.DoesNotContain(new ExtensionInterface("y"), set);
+        }
+
+        [Fact]
         public void SenderSendsOnlyThePacketsAfterTheLastSent()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
