@@ -331,8 +331,11 @@ namespace Roundabout
                 List<DataBlockBufferItem> datablocks = mBlocks[endpoint].ReadBlocks();
                 if (datablocks != null)
                 {
-                    // The sender's buffer goes once its blocks are read, so senders that come and go leave none behind
-                    mBlocks.Remove(endpoint);
+                    // The sender's buffer goes once its blocks are read and nothing is left in it, so senders that come and go leave none behind
+                    if (mBlocks[endpoint].IsEmpty)
+                    {
+                        mBlocks.Remove(endpoint);
+                    }
                     foreach (DataBlockBufferItem item in datablocks)
                     {
                         if (LookupDataReceived != null)

@@ -49,6 +49,11 @@ namespace Roundabout
     {
         private List<byte> mBuffer = new List<byte>();
 
+        /// <summary>
+        /// True when no bytes are kept, not even the start of a block
+        /// </summary>
+        public bool IsEmpty { get { return mBuffer.Count == 0; } }
+
         public void AddData(byte[] aData, int aLength)
         {
             for (int i = 0; i < aLength; ++i)

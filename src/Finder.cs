@@ -397,9 +397,10 @@ namespace Roundabout
                     var blocks = mBlocks[from].ReadBlocks();
                     if(blocks != null)
                     {
-                        // The sender's buffer goes once its blocks are read, so replies from new
-                        // ports leave none behind
-                        mBlocks.Remove(from);
+                        // The sender's buffer goes once its blocks are read and nothing is left
+                        // in it, so replies from new ports leave none behind
+                        if(mBlocks[from].IsEmpty)
+                            mBlocks.Remove(from);
                         foreach (var block in blocks)
                         {
                             RawPacket packet = new RawPacket(block.Data);
