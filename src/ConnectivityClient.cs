@@ -686,11 +686,11 @@ namespace Roundabout
             RawPacket.Property prop;
             if (null != (prop = rp.GetType(1)))
             {
-                id = (int)prop.ValueInt;
+                id = prop.ValueInt;
             }
             if (null != (prop = rp.GetType(8)))
             {
-                lastReceived = (int)prop.ValueInt;
+                lastReceived = prop.ValueInt;
             } else
             {
                 // int.MinValue marks that the server sent no last-received sequence, so

@@ -191,13 +191,12 @@ namespace Roundabout
             CloseConnection(aClient);
         }
 
-        void Client_Timeout(object state)
+        void Client_Timeout(Client aClient)
         {
             if (mClosed)
             {
                 return;
             }
-            Client aClient = (Client)state;
             Log.LogInformation("Roundabout_Server", "Client (" + aClient.ToString() + ") timed out");
             InformClient(aClient, ServerAction.Bye);
             Thread.Sleep(100);
@@ -302,7 +301,7 @@ namespace Roundabout
         {
             RawPacket packet = new RawPacket();
             packet.Add(new RawPacket.Property((int)PropertyType.Action, (int)ServerAction.ClientLeft));
-            packet.Add(new RawPacket.Property((int)PropertyType.Sender, (string)aClient.ToString()));
+            packet.Add(new RawPacket.Property((int)PropertyType.Sender, aClient.ToString()));
             lock (mClients)
             {
                 mSender.Send(mClients, packet.Data);
@@ -343,7 +342,7 @@ namespace Roundabout
             packet.Add(new RawPacket.Property((int)PropertyType.Action, (int)ServerAction.Data));
             if (aSender != null)
             {
-                packet.Add(new RawPacket.Property((int)PropertyType.Sender, (string)aSender.ToString()));
+                packet.Add(new RawPacket.Property((int)PropertyType.Sender, aSender.ToString()));
             }
             if (aExtension != null)
             {

@@ -308,9 +308,9 @@ namespace Roundabout
                                 // First time try the default port
 
                                 if (i == 0)
-                                    port = (int)(availablePorts.First());
+                                    port = availablePorts.First();
                                 else
-                                    port = (int)(availablePorts.ElementAt(portRand.Next(availablePorts.Count())));
+                                    port = availablePorts.ElementAt(portRand.Next(availablePorts.Count()));
 
                                 // Create local EP
                                 localEP = new IPEndPoint(ip, port);
@@ -432,7 +432,7 @@ namespace Roundabout
         private void ProcessServerReply(RawPacket aPacket, IPEndPoint aFrom)
         {
             var prop = aPacket.GetType(0);
-            if((object)prop == null)
+            if(prop == null)
                 return;
             
             // A type 9 reply must carry a port in property 6 and a name in property 4. A reply
@@ -440,13 +440,13 @@ namespace Roundabout
             if(prop.ValueInt == 9)
             {
                 prop = aPacket.GetType(6);
-                if((object)prop == null)
+                if(prop == null)
                     return;
                 
                 int port = prop.ValueInt;
                
                 prop = aPacket.GetType(4);
-                if((object)prop == null)
+                if(prop == null)
                     return;
                 
                 string name = prop.ValueString;
