@@ -71,8 +71,8 @@ namespace Roundabout
             }
 
             mMe = new Client();
-            mMe.UniqueId = -1;
-            mMe.Id = -1;
+            mMe.UniqueId = Common.UndefinedId;
+            mMe.Id = Common.UndefinedId;
             
             mMe.InitBuffers();
 
@@ -84,7 +84,7 @@ namespace Roundabout
 
             // Keep-alives go out three times per timeout period; for example a Timeout of 30000 ms
             // gives a 10000 ms interval, so two keep-alives can be lost before the timeout fires.
-            int timerInterval = (int)(mSettings.Timeout * 0.3333333333333333);
+            int timerInterval = (int)(mSettings.Timeout * (1.0 / 3));
             mKeepAliveTimer = new System.Threading.Timer(KeepAliveCallback, null, timerInterval, timerInterval);
 
             mSender = new DataSender(1, "Client-Send-Queue");
@@ -481,7 +481,7 @@ namespace Roundabout
                 Connecting = false;
                 mShouldBeConnected = false;
                 mMe.Status = ClientConnectionStatus.Offline;
-                mMe.Id = -1;
+                mMe.Id = Common.UndefinedId;
             }
 
             // Stopping and clearing both senders means packets queued for the old connection are
@@ -567,12 +567,12 @@ namespace Roundabout
         private void SendDataEx(List<int> aTo, byte[] aData, int aLength, string aExtensionName)
         {
             RawPacket packet = new RawPacket();
-            packet.Add(new RawPacket.Property(0, (int)Packets.ClientAction.Data));
+            packet.Add(new RawPacket.Property((int)Packets.PropertyType.Action, (int)Packets.ClientAction.Data));
             packet.Add(new RawPacket.Property(5, Common.IdListToString(aTo)));
-            packet.Add(new RawPacket.Property(3, aData, 0, aLength));
+            packet.Add(new RawPacket.Property((int)Packets.PropertyType.Data, aData, 0, aLength));
             if (aExtensionName != null)
             {
-                packet.Add(new RawPacket.Property(7, aExtensionName));
+                packet.Add(new RawPacket.Property((int)Packets.PropertyType.ExtensionName, aExtensionName));
             }
 
             mSender.Send(this.mMe, packet.Data);
@@ -678,17 +678,17 @@ namespace Roundabout
         private bool ProcessServerHandshake(byte[] aData)
         {
             RawPacket rp = new RawPacket(aData);
-            int id = -1;
-            // Handshake state for the current packet: id stays -1 when property 1 is absent, and
+            int id = Common.UndefinedId;
+            // Handshake state for the current packet: id stays undefined when property 1 is absent, and
             // lastReceived is replaced by int.MinValue below when property 8 is absent.
             int lastReceived = 0;
             bool handled = false;
             RawPacket.Property prop;
-            if (null != (prop = rp.GetType(1)))
+            if (null != (prop = rp.GetType((int)Packets.PropertyType.UniqueId)))
             {
                 id = prop.ValueInt;
             }
-            if (null != (prop = rp.GetType(8)))
+            if (null != (prop = rp.GetType((int)Packets.PropertyType.SequenceNumber)))
             {
                 lastReceived = prop.ValueInt;
             } else
@@ -697,7 +697,7 @@ namespace Roundabout
                 // WelcomeBack can tell "absent" apart from a real value of zero.
                 lastReceived = int.MinValue;
             }
-            if (null == (prop = rp.GetType(0)))
+            if (null == (prop = rp.GetType((int)Packets.PropertyType.Action)))
             {
                 Logger.LoggerClient.Log.LogInformation("Roundabout_Client", new string[] { "Server handshake, no packet type, return" });
                 return handled; // badly written packet, return
@@ -775,7 +775,7 @@ namespace Roundabout
             RawPacket.Property prop;
             bool handled = false;
             string extension = null;
-            if (null == (prop = rp.GetType(0)))
+            if (null == (prop = rp.GetType((int)Packets.PropertyType.Action)))
             {
                 Logger.LoggerClient.Log.LogInformation("Roundabout_Client", new string[] { "Server action message error, skip" });
                 return handled; // badly written packet, return
@@ -796,21 +796,21 @@ namespace Roundabout
                     handled = true;
                     break;
                 case Packets.ServerAction.Data:
-                    if (null != (prop = rp.GetType(4)))
+                    if (null != (prop = rp.GetType((int)Packets.PropertyType.Sender)))
                     {
                         extraInfo = Client.FromString(prop.ValueString);
                     }
-                    if (null != (prop = rp.GetType(7)))
+                    if (null != (prop = rp.GetType((int)Packets.PropertyType.ExtensionName)))
                     {
                         extension = prop.ValueString;
                     }
-                    if (null == (prop = rp.GetType(3)))
+                    if (null == (prop = rp.GetType((int)Packets.PropertyType.Data)))
                         return handled; // badly written packet, return
                     RaiseDataReceived(extraInfo, prop.Data, extension);
                     handled = true;
                     break;
                 case Packets.ServerAction.ClientLeft:
-                    if (null != (prop = rp.GetType(4)))
+                    if (null != (prop = rp.GetType((int)Packets.PropertyType.Sender)))
                     {
                         extraInfo = Client.FromString(prop.ValueString);
                     }
@@ -839,12 +839,12 @@ namespace Roundabout
             if (mMe == null)
                 return;
             RawPacket packet = new RawPacket();
-            packet.Add(new RawPacket.Property(0, (int)aAction));
+            packet.Add(new RawPacket.Property((int)Packets.PropertyType.Action, (int)aAction));
             if (aAction == Packets.ClientAction.IAm)
             {
-                packet.Add(new RawPacket.Property(4, mMe.ToString()));
-                packet.Add(new RawPacket.Property(1, mMe.Id));
-                packet.Add(new RawPacket.Property(8, mMe.LastReceivedSequence));
+                packet.Add(new RawPacket.Property((int)Packets.PropertyType.Sender, mMe.ToString()));
+                packet.Add(new RawPacket.Property((int)Packets.PropertyType.UniqueId, mMe.Id));
+                packet.Add(new RawPacket.Property((int)Packets.PropertyType.SequenceNumber, mMe.LastReceivedSequence));
                 // Ticks since the client was created
                 packet.Add(new RawPacket.Property(10, mTime.ElapsedTicks));
                 Logger.LoggerClient.Log.LogInformation("Roundabout_Client", new string[] { " .. LastReceivedSequence=" + mMe.LastReceivedSequence });

@@ -1,5 +1,6 @@
 using Logger.LoggerClient;
 using Microsoft.Win32;
+using Packets;
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -120,15 +121,15 @@ namespace Roundabout
 
         private void Listener_LookupDataReceived(IPEndPoint aFrom, byte[] aData)
         {
-            RawPacket.Property prop = new RawPacket(aData).GetType(0);
+            RawPacket.Property prop = new RawPacket(aData).GetType((int)PropertyType.Action);
             if (prop == null || prop.ValueInt != 3)
             {
                 return;
             }
             RawPacket packet = new RawPacket();
-            packet.Add(new RawPacket.Property(0, 9));
+            packet.Add(new RawPacket.Property((int)PropertyType.Action, 9));
             packet.Add(new RawPacket.Property(6, mSettings.Port));
-            packet.Add(new RawPacket.Property(4, mSettings.ServerName));
+            packet.Add(new RawPacket.Property((int)PropertyType.Sender, mSettings.ServerName));
             DataBlock block = new DataBlock(0);
             block.AddData(packet.Data);
             byte[] reply = block.Encode();

@@ -228,7 +228,7 @@ namespace Roundabout
             ClientAction action;
             bool ret = false;
             string extension = null;
-            prop = packet.GetType(0);
+            prop = packet.GetType((int)PropertyType.Action);
             if (prop == null)
             {
                 return ret;
@@ -248,12 +248,12 @@ namespace Roundabout
                             sendToClients = Common.IdListToClientList(mClients, sendToIds);
                         }
                     }
-                    prop = packet.GetType(7);
+                    prop = packet.GetType((int)PropertyType.ExtensionName);
                     if (prop != null) //Extension name
                     {
                         extension = prop.ValueString;
                     }
-                    prop = packet.GetType(3);
+                    prop = packet.GetType((int)PropertyType.Data);
                     if (prop != null)
                     {
                         if (sendToClients != null && sendToClients.Count > 0)
@@ -359,7 +359,7 @@ namespace Roundabout
             ClientAction action;
             bool ret = false;          
             Client senderClient;
-            prop = packet.GetType(0);
+            prop = packet.GetType((int)PropertyType.Action);
             if (prop == null)
             {
                 return ret;
@@ -372,7 +372,7 @@ namespace Roundabout
                     int clientLastSentSequence = int.MinValue;
                     int receivedUniqueId = Common.UndefinedId;
                     senderClient = null;
-                    prop = packet.GetType(4);
+                    prop = packet.GetType((int)PropertyType.Sender);
                     if(prop != null)
                     {
                         senderClient = Client.FromString(prop.ValueString);                        
@@ -383,12 +383,12 @@ namespace Roundabout
                         InformClient(aClient, ServerAction.Denied);
                         return true;
                     }
-                    prop = packet.GetType(1);
+                    prop = packet.GetType((int)PropertyType.UniqueId);
                     if (prop != null)
                     {
                         receivedUniqueId = prop.ValueInt;
                     }
-                    prop = packet.GetType(8);
+                    prop = packet.GetType((int)PropertyType.SequenceNumber);
                     if(prop != null)
                     {
                         clientLastSentSequence = prop.ValueInt;

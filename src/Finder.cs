@@ -128,10 +128,10 @@ namespace Roundabout
             {
                 // The cast needs the value to be stored as a DWORD. A missing value returns -1,
                 // which keeps the default port.
-                port = (int)rkRwac.GetValue("BroadcastPort", -1);
+                port = (int)rkRwac.GetValue(Common.REG_BroadcastPort, -1);
                 if(port != -1)
                     mSettings.BroadcastPort = port;
-                port = (int)rkRwac.GetValue("BroadcastReplyPort", -1);
+                port = (int)rkRwac.GetValue(Common.REG_BroadcastReplyPort, -1);
                 if(port != -1)
                     mSettings.BroadcastReplyPort = port;
 
@@ -188,7 +188,7 @@ namespace Roundabout
                 RawPacket packet = new RawPacket();
                 // The query carries type 3 in property 0. ProcessServerReply accepts only type 9
                 // as an answer.
-                packet.Add(new RawPacket.Property(0, 3));
+                packet.Add(new RawPacket.Property((int)PropertyType.Action, 3));
 
                 DataBlock block = new DataBlock(0);
                 block.AddData(packet.Data);
@@ -431,7 +431,7 @@ namespace Roundabout
 
         private void ProcessServerReply(RawPacket aPacket, IPEndPoint aFrom)
         {
-            var prop = aPacket.GetType(0);
+            var prop = aPacket.GetType((int)PropertyType.Action);
             if(prop == null)
                 return;
             
@@ -445,7 +445,7 @@ namespace Roundabout
                 
                 int port = prop.ValueInt;
                
-                prop = aPacket.GetType(4);
+                prop = aPacket.GetType((int)PropertyType.Sender);
                 if(prop == null)
                     return;
                 

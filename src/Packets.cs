@@ -28,7 +28,7 @@ namespace Packets
     }
 
     /// <summary>
-    /// Property types of a packet, as the client and the finder write them by number
+    /// Property types of a packet
     /// </summary>
     enum PropertyType
     {
