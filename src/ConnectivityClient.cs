@@ -17,8 +17,7 @@ namespace Roundabout
         public virtual event ClientEvents.ClientChangedCallback ClientLeft;
 
         // Members
-        Settings mSettings
-            ;
+        Settings mSettings;
         private string mIP;
 
         private Client mMe;
@@ -277,7 +276,7 @@ namespace Roundabout
                 return;
             // Set only when BeginConnect throws; a failed start then goes through the same delayed
             // retry as a failed callback.
-            bool raiseDisonnected = false;
+            bool raiseDisconnected = false;
             bool alreadyConnecting;
             // Checking and setting the flag under one lock lets only one caller start a
             // connection, while overlapping calls from timers and callbacks return at once.
@@ -361,9 +360,9 @@ namespace Roundabout
                 // stayed set, every later Connect would return early and the client would never
                 // retry.
                 Connecting = false; // Can't set connecting true before this
-                raiseDisonnected = true;
+                raiseDisconnected = true;
             }
-            if (raiseDisonnected)
+            if (raiseDisconnected)
             {
                 Reconnect();
             }
@@ -470,13 +469,13 @@ namespace Roundabout
                     
                 }
             }
-            bool raiseDisonnected;
+            bool raiseDisconnected;
             lock (mDisconnectSyncObj)
             {
                 // Disconnected is raised only when there was something to end, so repeated
                 // Disconnect calls report it just once.
-                raiseDisonnected = mShouldBeConnected || IsConnected || Connecting;
-                Logger.LoggerClient.Log.LogInformation("Roundabout_Client", new string[] { " .. raiseDisconnected=" + raiseDisonnected });
+                raiseDisconnected = mShouldBeConnected || IsConnected || Connecting;
+                Logger.LoggerClient.Log.LogInformation("Roundabout_Client", new string[] { " .. raiseDisconnected=" + raiseDisconnected });
                 
                 Connecting = false;
                 mShouldBeConnected = false;
@@ -503,7 +502,7 @@ namespace Roundabout
                 }
             }
 
-            if (raiseDisonnected == true)
+            if (raiseDisconnected == true)
             {
                 RaiseDisconnected();
             }

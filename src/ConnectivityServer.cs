@@ -42,21 +42,21 @@ namespace Roundabout
 
             // Open registry
             RegistryKey rkRoot = Registry.CurrentUser;
-            RegistryKey rkRwac = null;
-            try { rkRwac = rkRoot.CreateSubKey(Common.REG_Path); }
+            RegistryKey rkSettings = null;
+            try { rkSettings = rkRoot.CreateSubKey(Common.REG_Path); }
             catch (Exception) { }
 
-            if (rkRwac != null)
+            if (rkSettings != null)
             {
-                int port = (int)rkRwac.GetValue(Common.REG_Port, -1);
+                int port = (int)rkSettings.GetValue(Common.REG_Port, -1);
                 if (port != -1)
                     mSettings.Port = port;
-                port = (int)rkRwac.GetValue(Common.REG_BroadcastPort, -1);
+                port = (int)rkSettings.GetValue(Common.REG_BroadcastPort, -1);
                 if (port != -1)
                     mSettings.BroadcastPort = port;
-                mSettings.ServerName = (string)rkRwac.GetValue(Common.REG_ServerName, mSettings.ServerName);
+                mSettings.ServerName = (string)rkSettings.GetValue(Common.REG_ServerName, mSettings.ServerName);
 
-                rkRwac.Close();
+                rkSettings.Close();
 
                 Log.LogInformation("Roundabout_Server", "Loaded settings: Port = " + mSettings.Port + ", BroadcastPort = " + mSettings.BroadcastPort + ", ServerName = " + mSettings.ServerName);
             }

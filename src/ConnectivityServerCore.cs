@@ -71,17 +71,17 @@ namespace Roundabout
             
             lock (mClients)
             {
-                Client[] array = mClients.ToArray();
-                for (int i = 0; i < array.Length; ++i)
+                Client[] clients = mClients.ToArray();
+                for (int i = 0; i < clients.Length; ++i)
                 {
-                    RemoveClient(array[i], false);
+                    RemoveClient(clients[i], false);
                 }
             }
 
-            Client[] array2 = mUnknownClients.ToArray();
-            for (int i = 0; i < array2.Length; ++i)
+            Client[] unknownClients = mUnknownClients.ToArray();
+            for (int i = 0; i < unknownClients.Length; ++i)
             {
-                RemoveUnknownClient(array2[i], true);
+                RemoveUnknownClient(unknownClients[i], true);
             }
             mSender.Running = false;
             mSender.ClearQueue();
@@ -400,7 +400,7 @@ namespace Roundabout
 
                     lock (mClients)
                     {
-                        bool aRejoined = false;
+                        bool rejoined = false;
                         if (!RemoveUnknownClient(aClient, false))
                         {
                             Log.LogWarning("Roundabout_Server", "There was no client in unknown list");
@@ -412,8 +412,8 @@ namespace Roundabout
                         aClient.CustomInfo = senderClient.CustomInfo;
                         // A client that is still in the main list and sends the id this server gave it rejoins
                         int oldIndex = mClients.IndexOf(aClient);
-                        aRejoined = oldIndex != -1 && mClients[oldIndex].Id == receivedUniqueId;
-                        if (!aRejoined)
+                        rejoined = oldIndex != -1 && mClients[oldIndex].Id == receivedUniqueId;
+                        if (!rejoined)
                         {
                             Log.LogInformation("Roundabout_Server", "Client 'hello' contains:" +
                                        "\r\n  MAC: " + senderClient.MAC +
@@ -423,7 +423,7 @@ namespace Roundabout
                                        "\r\n  CustomInfo: " + senderClient.CustomInfo);
                         }
 
-                        if (!aRejoined)
+                        if (!rejoined)
                         {
                             if (mClients.Contains(aClient))
                             {
@@ -431,11 +431,11 @@ namespace Roundabout
                             }
                         }
 
-                        if (aRejoined)
+                        if (rejoined)
                         {
                             if (clientLastSentSequence == int.MinValue)
                             {
-                                aRejoined = false;
+                                rejoined = false;
                             }
                             else
                             {
@@ -444,7 +444,7 @@ namespace Roundabout
                             }
                         }
 
-                        if (!aRejoined)
+                        if (!rejoined)
                         {
                             aClient.LastSentSequence = mSender.CurrentSequenceNum;
                         }
@@ -452,9 +452,9 @@ namespace Roundabout
                         aClient.StartTimeoutTimer(mClientTimeout);
                         lock (mClients)
                         {
-                            RemoveClient(aClient, !aRejoined);
+                            RemoveClient(aClient, !rejoined);
                             aClient.Status = ClientConnectionStatus.Online;
-                            if (aRejoined)
+                            if (rejoined)
                             {
                                 Log.LogInformation("Roundabout_Server", "'hello' reply: welcome back. Old client reconnected: " + aClient.ToString());
                                 InformClient(aClient, ServerAction.WelcomeBack);

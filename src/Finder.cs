@@ -117,25 +117,25 @@ namespace Roundabout
 
             // Open registry
             RegistryKey rkRoot = Registry.CurrentUser;
-            RegistryKey rkRwac = null;
+            RegistryKey rkSettings = null;
             // CreateSubKey creates the key when it is absent. If it fails, the Settings defaults
             // stay in place.
-            try { rkRwac = rkRoot.CreateSubKey(Common.REG_Path); }
+            try { rkSettings = rkRoot.CreateSubKey(Common.REG_Path); }
             catch(Exception) { }
 
             int port = -1;
-            if(rkRwac != null)
+            if(rkSettings != null)
             {
                 // The cast needs the value to be stored as a DWORD. A missing value returns -1,
                 // which keeps the default port.
-                port = (int)rkRwac.GetValue(Common.REG_BroadcastPort, -1);
+                port = (int)rkSettings.GetValue(Common.REG_BroadcastPort, -1);
                 if(port != -1)
                     mSettings.BroadcastPort = port;
-                port = (int)rkRwac.GetValue(Common.REG_BroadcastReplyPort, -1);
+                port = (int)rkSettings.GetValue(Common.REG_BroadcastReplyPort, -1);
                 if(port != -1)
                     mSettings.BroadcastReplyPort = port;
 
-                rkRwac.Close();
+                rkSettings.Close();
 
                 Logger.LoggerClient.Log.LogInformation("Roundabout_Finder", "Loaded settings: BroadcastPort = " + mSettings.BroadcastPort.ToString() + ", BroadcastReplyPort = " + mSettings.BroadcastReplyPort.ToString());
             }

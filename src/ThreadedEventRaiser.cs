@@ -66,13 +66,13 @@ namespace Roundabout
             {
                 if (signal.WaitOne(10))
                 {
-                    ThreadedEvent[] array;
+                    ThreadedEvent[] pending;
                     lock (events)
                     {
-                        array = events.ToArray();
+                        pending = events.ToArray();
                         events.Clear();
                     }
-                    foreach (ThreadedEvent item in array)
+                    foreach (ThreadedEvent item in pending)
                     {
                         try
                         {
